@@ -1041,16 +1041,15 @@ public sealed class Plugin : BaseUnityPlugin {
         var net = ZNet.instance;
         // When collection is not allowed, buffered records are dropped rather than kept for later.
         if (!net || !Allowed(net)) { json.Clear(); return; }
-        var lines = json.Drain();
         if (net.IsServer()) {
-            Append(label, lines);
+            Append(label, json.Drain());
             return;
         }
         var peer = net.GetServerPeer();
         if (peer == null || !peer.IsReady()) return;
         var package = new ZPackage();
         package.Write(label);
-        package.Write(lines);
+        package.Write(json.Drain());
         // A client never sends more than 1 MiB in one batch, and the server ignores anything
         // larger.
         if (package.Size() <= MaxWireBytes)

@@ -2754,7 +2754,7 @@ namespace PoVBalanceLog
         /// <summary>
         /// Moves completed records out, discarding the buffer when collection is no longer allowed.
         /// The host appends its own records under its label. A client sends its label and lines as
-        /// one Batch package when the server peer is ready.
+        /// one Batch package when the server peer is ready, and keeps them until then.
         /// </summary>
         private void Flush()
         {
@@ -2767,10 +2767,9 @@ namespace PoVBalanceLog
                 json.Clear();
                 return;
             }
-            string lines = json.Drain();
             if (net.IsServer())
             {
-                Append(label, lines);
+                Append(label, json.Drain());
                 return;
             }
             ZNetPeer server = net.GetServerPeer();
@@ -2778,7 +2777,7 @@ namespace PoVBalanceLog
                 return;
             ZPackage batch = new ZPackage();
             batch.Write(label);
-            batch.Write(lines);
+            batch.Write(json.Drain());
             // A package over MaxWireBytes is not sent and is warned about once; its records are
             // already gone from the buffer.
             if (batch.Size() <= MaxWireBytes)

@@ -1819,12 +1819,12 @@ namespace PoVBalanceLog
         }
 
         /// <summary>
-        /// Wall-clock UTC time in seconds with fractions, shifted by a fixed tick offset; DateTime
-        /// ticks are 100 ns, hence the division by 10^7.
+        /// Wall-clock UTC time in seconds with fractions since the Unix epoch; DateTime ticks are
+        /// 100 ns, hence the division by 10^7.
         /// </summary>
         private static double Stamp()
         {
-            return (DateTime.UtcNow.Ticks - 621355968000000000L) / 10000000.0;
+            return (DateTime.UtcNow.Ticks - DateTime.UnixEpoch.Ticks) / 10000000.0;
         }
 
         /// <summary>
